@@ -590,7 +590,7 @@ namespace TvEngine
           receivethread.IsBackground = true;
           receivethread.Start();
           Logdebug("receive thread started");
-          while (receivethread.ThreadState == ThreadState.Running)
+          while (receivethread.IsAlive)
           {
             Thread.Sleep(1000);
           }
