@@ -33,10 +33,11 @@ namespace EmailScheduler.Tests
 
       plugin.receiveemail();
 
-      Assert.Equal(new[] { "News 5 2026-12-20T20:00:00 2026-12-20T21:00:00", "Film 7 2026-12-21T22:15:00 2026-12-22T00:05:00" }, Database.Schedules());
-      Assert.Equal(new[] { "News 2026-12-20_20:00 2026-12-20_21:00 5", "Film 2026-12-21_22:15 2026-12-22_00:05 7" },
+      // The server hands the mails on in any order.
+      Assert.Equal(new[] { "Film 7 2026-12-21T22:15:00 2026-12-22T00:05:00", "News 5 2026-12-20T20:00:00 2026-12-20T21:00:00" }, Database.Schedules().OrderBy(s => s));
+      Assert.Equal(new[] { "Film 2026-12-21_22:15 2026-12-22_00:05 7", "News 2026-12-20_20:00 2026-12-20_21:00 5" },
         XElement.Load(Path.Combine(folder, "EmailScheduler", "FileRenameXML.xml")).Elements("Job")
-          .Select(j => j.Attribute("ScheduleName").Value + " " + j.Attribute("Start").Value + " " + j.Attribute("End").Value + " " + j.Attribute("idChannel").Value));
+          .Select(j => j.Attribute("ScheduleName").Value + " " + j.Attribute("Start").Value + " " + j.Attribute("End").Value + " " + j.Attribute("idChannel").Value).OrderBy(j => j));
       Assert.Equal(new[] { "ScheduleName=" }, Mails().Select(m => m.Split('\n').First(l => l.StartsWith("ScheduleName")).Trim()));
       Assert.False(File.Exists(Path.Combine(folder, "EmailScheduler", "EmailTransactionBusy.txt")));
       Assert.Equal(0, MailClass(plugin).MailError);
