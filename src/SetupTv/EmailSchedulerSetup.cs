@@ -12,6 +12,7 @@ namespace SetupTv.Sections
   public class EmailSchedulerSetup : SectionSettings
   {
     #region Private fields
+    const string DefaultProvider = "_Last Setting;;0;False;False;;0;False";
     TextBox server = new TextBox();
     TextBox port = new TextBox();
     CheckBox ssl = new CheckBox();
@@ -65,10 +66,10 @@ namespace SetupTv.Sections
     public override void OnSectionActivated()
     {
       TvBusinessLayer layer = new TvBusinessLayer();
-      provider = layer.GetSetting("EmailScheduler_Providers_0", "_Last Setting;;0;False;False;;0;False").Value.Split(';');
+      provider = layer.GetSetting("EmailScheduler_Providers_0", DefaultProvider).Value.Split(';');
       if (provider.Length != 8)
       {
-        provider = "_Last Setting;;0;False;False;;0;False".Split(';');
+        provider = DefaultProvider.Split(';');
       }
       server.Text = provider[1];
       port.Text = provider[2];
