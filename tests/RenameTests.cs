@@ -28,6 +28,8 @@ namespace EmailScheduler.Tests
 
       Assert.False(File.Exists(Path.Combine(folder, "rec1.ts")));
       Assert.Equal("rec1", File.ReadAllText(Path.Combine(folder, "News.ts")));
+      // The database names the renamed file.
+      Assert.Equal("rec1", File.ReadAllText((string)Database.Load().Elements("Recording").First(r => (int)r.Attribute("Id") == 3).Attribute("FileName")));
       Assert.Equal("News", XElement.Load(Path.Combine(folder, "News.xml")).Element("tag").Element("SimpleTag").Element("value").Value);
       Assert.Equal("other", File.ReadAllText(Path.Combine(folder, "Taken.ts")));
       Assert.True(File.Exists(Path.Combine(folder, "rec2.ts")));
@@ -48,7 +50,7 @@ namespace EmailScheduler.Tests
     {
       File.WriteAllText(Path.Combine(folder, name + ".ts"), name);
       File.WriteAllText(Path.Combine(folder, name + ".xml"), "<tags><tag><SimpleTag><name>TITLE</name><value>" + name + "</value></SimpleTag></tag></tags>");
-      Database.Add(new XElement("Recording", new XAttribute("StartTime", "2026-01-10T20:14:37"), new XAttribute("EndTime", "2026-01-10T21:00:12"),
+      Database.Add(new XElement("Recording", new XAttribute("Id", channel), new XAttribute("StartTime", "2026-01-10T20:14:37"), new XAttribute("EndTime", "2026-01-10T21:00:12"),
         new XAttribute("IdChannel", channel), new XAttribute("FileName", Path.Combine(folder, name + ".ts"))));
     }
 

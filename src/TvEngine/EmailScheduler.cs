@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Windows.Forms;
@@ -301,7 +302,10 @@ namespace TvEngine
       //here your plugin you cleanup whatever you need to stop
       runpolling = false;
       Microsoft.Win32.SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;     
-      events.OnTvServerEvent -= new TvServerEventHandler(events_OnTvServerEvent);
+      if (events != null)
+      {
+        events.OnTvServerEvent -= new TvServerEventHandler(events_OnTvServerEvent);
+      }
       Log.Info("Email Scheduler stopped");
     }
 
@@ -349,7 +353,8 @@ namespace TvEngine
         doc.Load(xmlfilepath);
         XmlNode root = doc.DocumentElement;
 
-        XmlNodeList jobs = doc.SelectNodes("/AllJobs/Job");
+        // Copied into a list, so removing an ended job below does not disturb the iteration.
+        IList<XmlNode> jobs = doc.SelectNodes("/AllJobs/Job").Cast<XmlNode>().ToList();
 
         IList<TvDatabase.Recording> recordings = TvDatabase.Recording.ListAll();
 
@@ -439,6 +444,7 @@ namespace TvEngine
                   }
                   
                   rec.FileName = destinationfile;
+                  rec.Persist();
                 }
 
                 // stop looping through recordings
@@ -551,11 +557,13 @@ namespace TvEngine
         // abort the mail receive thread in case it is running
         // state next receive time that matches the current update interval since it cannot be read here
           
-        if (receivethread != null)
+        // Read once, as the polling thread may clear the field at any moment.
+        Thread thread = receivethread;
+        if (thread != null)
         {
           Logdebug("Aborting receive thread because of system standby event");
           Log.Error("Aborting receive thread because of system standby event");
-          receivethread.Abort();
+          thread.Abort();
         }
          
       }
