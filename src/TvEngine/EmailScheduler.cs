@@ -327,7 +327,7 @@ namespace TvEngine
     }
     #endregion
 
-    #region debug
+    #region FileRenaming and Standby
 
     /// <summary>
     /// For each job in the rename file, finds the recording with the same start, end and channel,
