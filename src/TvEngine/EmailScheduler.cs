@@ -414,25 +414,24 @@ namespace TvEngine
                   Logdebug("Moving " + sourcefile + " to " + destinationfile);
 
                   // also rename and adapt xml file if it exists
-                  string s2 = rec.FileName.Substring(0, rec.FileName.Length - 2)+"xml";
-                  if (System.IO.File.Exists(s2))
+                  string sourcexmlfile = rec.FileName.Substring(0, rec.FileName.Length - 2)+"xml";
+                  if (System.IO.File.Exists(sourcexmlfile))
                   {
-                    string s3 = path + @"\" + schedulename + ".xml";
-                    System.IO.File.Move(s2, s3);
-                    Logdebug("Moving " + s2 + " to " + s3);
+                    string destinationxmlfile = path + @"\" + schedulename + ".xml";
+                    System.IO.File.Move(sourcexmlfile, destinationxmlfile);
+                    Logdebug("Moving " + sourcexmlfile + " to " + destinationxmlfile);
 
                     //adapt the title
                     try
                     {
-                      XmlDocument doc2 = new XmlDocument();
-                      doc2.XmlResolver = null;
-                      doc2.Load(s3);
+                      XmlDocument tagsdoc = new XmlDocument();
+                      tagsdoc.XmlResolver = null;
+                      tagsdoc.Load(destinationxmlfile);
                       // Only the first SimpleTag gets the new value; a failure here leaves the
                       // moved files in place.
-                      XmlNodeList nl = doc2.SelectNodes(@"/tags/tag/SimpleTag");
-                      XmlNode xn = nl[0];
-                      xn["value"].InnerText = schedulename;
-                      doc2.Save(s3);
+                      XmlNode titletag = tagsdoc.SelectNodes(@"/tags/tag/SimpleTag")[0];
+                      titletag["value"].InnerText = schedulename;
+                      tagsdoc.Save(destinationxmlfile);
                     }
                     catch (Exception ex)
                     {
@@ -685,8 +684,8 @@ namespace TvEngine
         return;
       }
 
-      string _popserver = POPSettingsElements[1];
-      if (_popserver == "")
+      string popserver = POPSettingsElements[1];
+      if (popserver == "")
       {
         Log.Error("Server address not specified - aborting email check");
         return;
@@ -700,7 +699,7 @@ namespace TvEngine
         Thread.Sleep(1000 * 10);
         try
         {
-          IPHostEntry hostEntry = Dns.GetHostEntry(_popserver);
+          IPHostEntry hostEntry = Dns.GetHostEntry(popserver);
           Logdebug("POP3 Server exists");
           GOTINTERNETCONNECTION = true;
         }
