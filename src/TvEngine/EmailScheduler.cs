@@ -239,8 +239,7 @@ namespace TvEngine
           Logdebug("Error: Checking interval set to 24 hours because range was exceeded");
         }
         // The first mailbox check comes one full interval after startup, not at startup.
-        _NextEmailTime = DateTime.Now;
-        _NextEmailTime = _NextEmailTime.AddHours(hoursbetweenchecks);
+        _NextEmailTime = DateTime.Now.AddHours(hoursbetweenchecks);
 
         setting = layer.GetSetting("EmailScheduler_NextEmailDate");
         // Stored in invariant "yyyy-MM-dd_HH:mm" form, the same format the job file uses.
@@ -650,8 +649,7 @@ namespace TvEngine
       }
       // The next time is set before the mailbox is contacted, so a failed or aborted check still
       // waits a full interval.
-      _NextEmailTime = DateTime.Now;
-      _NextEmailTime = _NextEmailTime.AddHours(hoursbetweenchecks);
+      _NextEmailTime = DateTime.Now.AddHours(hoursbetweenchecks);
       Logdebug("Next receive date set to " + _NextEmailTime.ToString());
 
       setting = layer.GetSetting("EmailScheduler_NextEmailDate");
@@ -699,7 +697,7 @@ namespace TvEngine
         Thread.Sleep(1000 * 10);
         try
         {
-          IPHostEntry hostEntry = Dns.GetHostEntry(popserver);
+          Dns.GetHostEntry(popserver);
           Logdebug("POP3 Server exists");
           GOTINTERNETCONNECTION = true;
         }
